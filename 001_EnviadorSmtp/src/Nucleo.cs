@@ -8,9 +8,13 @@ using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Win32;
+using WorkspaceRelay;
 
 namespace EnviadorSmtp
 {
+    /// <summary>Recibe cada linea del registro de la conversacion SMTP.</summary>
+    delegate void LogHandler(string line);
+
     /// <summary>Respuesta negativa del servidor SMTP (codigo 4xx/5xx).</summary>
     class SmtpError : Exception
     {
@@ -466,7 +470,7 @@ namespace EnviadorSmtp
 
                 SmtpConnection conn = new SmtpConnection(tcp.GetStream(), log);
 
-                if (cfg.Security == SecurityMode.Ssl)
+                if (cfg.Security == SecurityMode.SslImplicit)
                 {
                     log("Iniciando SSL/TLS...");
                     conn.StartTls(cfg.Host, tls, cfg.IgnoreCertErrors);
