@@ -184,7 +184,7 @@ namespace WorkspaceRelay
             string token = OAuthClient.GetAccessToken(s, false);
             // XOAUTH2 payload: user and bearer token separated by 0x01, ending with two 0x01
             // bytes, then base64 encoded as a whole.
-            string payload = "user=" + user + "\x01auth=Bearer " + token + "\x01\x01";
+            string payload = "user=" + user + "\u0001auth=Bearer " + token + "\u0001\u0001";
             L.Write("AUTH XOAUTH2 " + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)) + "\r\n");
             Read();
             // A 334 here carries a base64 JSON error detail instead of success; the client must
