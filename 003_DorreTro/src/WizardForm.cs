@@ -6,6 +6,7 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using WorkspaceRelay;
 
 namespace DorreTro
 {
@@ -27,6 +28,8 @@ namespace DorreTro
         P current;
         bool busy, closing;
         bool ok;
+        /// <summary>La instalación o desinstalación terminó correctamente.</summary>
+        public bool Completed { get { return ok; } }
         string failMsg = "";
         /// <summary>
         /// Both stay null when no earlier install is detected. Welcome, Leave(Summary) and the
