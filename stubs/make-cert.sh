@@ -6,7 +6,7 @@ set -euo pipefail
 dir=${1:?usage: make-cert.sh DIR}
 mkdir -p "$dir"; cd "$dir"
 [ -f localhost.pfx ] && [ -f ca.crt ] && exit 0
-openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=JalneRio Stand-in CA" \
+openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=JalneRio Stand-in CA $(date +%s%N)" \
   -keyout ca.key -out ca.crt 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout localhost.key -out localhost.csr 2>/dev/null
 printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > ext.cnf
