@@ -48,7 +48,7 @@ namespace Tests
             }
             finally
             {
-                Stubs.Run("sc.exe", "delete " + EventLogger.ServiceName);
+                try { Stubs.Run("sc.exe", "delete " + EventLogger.ServiceName); } catch { }
                 if (File.Exists(backup)) File.Copy(backup, cfg, true); else File.Delete(cfg);
                 File.Delete(backup);
             }
