@@ -58,7 +58,8 @@ namespace Tests
             foreach (string f in new string[] { o.RelayExe(), o.EnviadorExe(), o.EnviadorExe() + ".config", o.RelayManual(), o.EnviadorManual(),
                 Path.Combine(o.InstallDir, "JalneRio.ico"), Path.Combine(o.InstallDir, "Desinstalar.exe"), Path.Combine(o.InstallDir, "unins.dat") })
                 Assert.True(File.Exists(f), f);
-            Assert.Contains("CONTRATO DE LICENCIA", File.ReadAllText(Path.Combine(o.InstallDir, "Contrato_de_Uso.txt")));
+            // The installed contract is the one the licence page shows.
+            Assert.Equal(Texts.Contract.Replace("\r\n", "\n"), File.ReadAllText(Path.Combine(o.InstallDir, "Contrato_de_Uso.txt")).Replace("\r\n", "\n"));
             byte[] lnk = File.ReadAllBytes(Path.Combine(scratch, "JalneRio", "JalneRio WorkSpace Mail Relay.lnk"));
             Assert.Equal(0x4C, lnk[0]);
             Assert.Contains(o.RelayExe() + "\0", Encoding.Default.GetString(lnk));

@@ -116,8 +116,8 @@ namespace WorkspaceRelay
             {
                 e.Attempts++;
                 e.LastError = "";
-                Spool.Move(e, s.SentDir());
                 e.Save();
+                Spool.Move(e, s.SentDir());
                 EventLogger.Write(s, EventKind.Sent, "CORREO ENVIADO", "Enviado: " + e.Subject + " (para " + rcpt + ")",
                     "Estado", "ENVIADO", "Id", e.Id, "De", e.From, "Para", rcpt, "Asunto", e.Subject,
                     "Intentos", e.Attempts.ToString(), "Respuesta", r.Response,
@@ -139,8 +139,8 @@ namespace WorkspaceRelay
             }
             else
             {
-                Spool.Move(e, s.FailedDir());
                 e.Save();
+                Spool.Move(e, s.FailedDir());
                 EventLogger.Write(s, EventKind.Error, "ENVIO FALLIDO", "Fallido: " + e.Subject + " -> " + r.Error,
                     "Estado", "FALLIDO", "Id", e.Id, "De", e.From, "Para", rcpt, "Asunto", e.Subject,
                     "Intentos", e.Attempts.ToString(), "Motivo", r.Error, "Que hacer", hint);

@@ -166,7 +166,7 @@ namespace DorreTro
             // "\r\n" and "\n" never ends up as "\r\r\n". Passing true to UTF8Encoding writes a
             // byte-order mark, so the accents in the licence display correctly in editors that
             // would otherwise assume an ANSI code page.
-            File.WriteAllText(contrato, ContractText.Replace("\r\n", "\n").Replace("\n", "\r\n"), new UTF8Encoding(true));
+            File.WriteAllText(contrato, Texts.Contract.Replace("\r\n", "\n").Replace("\n", "\r\n"), new UTF8Encoding(true));
             Rec("F", contrato);
 
             Step(58, "Creando el desinstalador...");
