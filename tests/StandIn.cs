@@ -6,12 +6,6 @@ using System.Net.Sockets;
 
 namespace Tests
 {
-    /// <summary>The stand-in without a user: it relays without AUTH (Google's relay authorised by IP).</summary>
-    public class StandInOpen : StandIn
-    {
-        public StandInOpen() : base(false) { }
-    }
-
     /// <summary>Starts the Google stand-in of stubs/ on free loopback ports for one test class.</summary>
     public class StandIn : IDisposable
     {
@@ -20,15 +14,13 @@ namespace Tests
         public string OutDir = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid().ToString("N"));
         private readonly Process proc;
 
-        public StandIn() : this(true) { }
-
-        protected StandIn(bool withUser)
+        public StandIn()
         {
             string root = Root();
             string certs = Path.Combine(root, "stubs", "certs");
             string args = "--out \"" + OutDir + "\" --smtp " + Smtp + " --smtps " + Smtps + " --http " + Http +
                 " --cert \"" + Path.Combine(certs, "localhost.pfx") + "\" --certpass standin --refuse " + Refused +
-                (withUser ? " --user " + User + " --pass " + Password : "");
+                " --user " + User + " --pass " + Password;
             ProcessStartInfo psi = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(root, "stubs", "GoogleStandIn", "bin", "Debug", "net48", "GoogleStandIn.exe") + "\" " + args);
             psi.UseShellExecute = false;
