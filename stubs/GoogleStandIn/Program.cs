@@ -6,7 +6,7 @@
 //   GoogleStandIn --out DIR [--smtp PORT] [--smtps PORT] [--http PORT] [--cert PFX --certpass PW]
 //                 [--user USER --pass PASS] [--email ADDR] [--refuse a@x,b@y]
 //
-// Each accepted message is written to DIR as N.eml with N.env beside it (from=, rcpt= lines).
+// Each accepted message is written to DIR as HHmmss-N.eml with HHmmss-N.env beside it (from=, rcpt=).
 using System;
 using System.Collections.Generic;
 using System.IO;
