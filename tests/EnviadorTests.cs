@@ -153,8 +153,7 @@ namespace Tests
 
                 f.txtCc.Text = "";
                 f.btnSend.PerformClick();
-                DateTime end = DateTime.Now.AddSeconds(30);
-                while (shown.Count < 2 && DateTime.Now < end) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Relay.WaitFor(() => shown.Count == 2);
                 Assert.StartsWith("OK:El correo se envió correctamente.", shown[1]);
                 Assert.Contains("RCPT TO:<ventana@example.com>", f.txtLog.Text);
                 Assert.Contains("To: ventana@example.com", File.ReadAllText(g.Arrived()[g.Arrived().Length - 1]));

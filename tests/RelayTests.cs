@@ -59,7 +59,9 @@ namespace Tests
             while (!cond())
             {
                 if (DateTime.Now > end) throw new TimeoutException("condition not met");
-                Thread.Sleep(100);
+                // Windows shown by the test get their events meanwhile.
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(50);
             }
         }
     }
@@ -141,7 +143,7 @@ namespace Tests
 
     public class RelayServerTests
     {
-        private static string Talk(Settings s, params string[] lines)
+        internal static string Talk(Settings s, params string[] lines)
         {
             StringBuilder sb = new StringBuilder();
             using (TcpClient c = new TcpClient("127.0.0.1", s.ListenPort))

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Windows.Forms;
 using DorreTro;
 using Microsoft.Win32;
 using Xunit;
@@ -27,6 +28,7 @@ namespace Tests
         {
             try { new Uninstaller(Path.Combine(scratch, "JalneRio"), false).Run(); } catch { }
             Environment.CurrentDirectory = oldDir;
+            Directory.Delete(scratch, true);
             if (Directory.Exists(dataBackup))
             {
                 if (Directory.Exists(Suite.DataDir())) Directory.Delete(Suite.DataDir(), true);
@@ -82,6 +84,45 @@ namespace Tests
             Assert.False(Sys.ServiceExists());
             Assert.False(RuleExists());
             Assert.True(File.Exists(Path.Combine(Suite.DataDir(), "config.ini")));
+        }
+
+        private static bool Started(string exe)
+        {
+            foreach (string d in Directory.GetDirectories("/proc"))
+                try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(exe + "\0")) return true; } catch { }
+            return false;
+        }
+
+        [Fact]
+        public void WizardWaitsForTheLicenceAndAFolderThenInstallsAndOpensThePrograms()
+        {
+            InstallOptions o = Options();
+            WizardForm w = new WizardForm(false, null);
+            w.Show();
+            using (Dialogs warnings = Dialogs.Answer(DialogResult.OK))
+            {
+                Ui.Click(w, "Siguiente");
+                Ui.Click(w, "Siguiente");
+                Assert.NotNull(Ui.Find<Label>(w, "Contrato de licencia de uso"));
+                Ui.Find<RadioButton>(w, "Acepto los términos del contrato").PerformClick();
+                Ui.Click(w, "Siguiente");
+                Ui.Click(w, "Siguiente");
+                TextBox folder = Ui.Find<TextBox>(w, "JalneRio");
+                folder.Text = "";
+                Ui.Click(w, "Siguiente");
+                Assert.Single(warnings.Seen);
+                Assert.NotNull(Ui.Find<Label>(w, "Carpeta de destino"));
+                folder.Text = o.InstallDir;
+                for (int i = 0; i < 4; i++) Ui.Click(w, "Siguiente");
+                Ui.Click(w, "Instalar");
+                Relay.WaitFor(() => Ui.Find<Label>(w, "Instalación completada") != null);
+                Assert.Single(warnings.Seen);
+            }
+            Assert.True(WorkspaceRelay.ServiceHelper.IsRunning());
+            Ui.Find<CheckBox>(w, "Abrir JalneRio Enviador de Correo").Checked = true;
+            Ui.Click(w, "Finalizar");
+            Assert.True(w.IsDisposed);
+            Relay.WaitFor(() => Started(o.RelayExe()) && Started(o.EnviadorExe()));
         }
 
         [Fact]
