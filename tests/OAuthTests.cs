@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using WorkspaceRelay;
 using Xunit;
 
@@ -77,6 +78,16 @@ namespace Tests
             Assert.Contains("Autorizar con Google", Engine.Hint(r.Error));
             InvalidOperationException ex = Assert.Throws<InvalidOperationException>(() => OAuthClient.Revoke(res.RefreshToken));
             Assert.Contains("invalid_token", ex.Message);
+
+            // Desconectar in Configuración still clears the account when Google refuses the revocation.
+            s.OAuthEmail = res.Email;
+            using (SettingsForm f = new SettingsForm(s))
+            using (Dialogs.Answer(DialogResult.Yes))
+            {
+                f.Show();
+                Ui.Click(f, "Desconectar");
+                Assert.NotNull(Ui.Find<Label>(f, "● Sin autorizar"));
+            }
         }
 
         [Fact]

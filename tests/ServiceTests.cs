@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
 using WorkspaceRelay;
 using Xunit;
 
@@ -42,7 +43,16 @@ namespace Tests
                 Relay.WaitFor(() => Spool.Count(s.SentDir()) == 1);
                 Assert.Contains("To: servicio@example.com", File.ReadAllText(g.Arrived()[before]));
 
-                ServiceHelper.Stop();
+                // The window shows a stop made outside it, as from the services console.
+                MainForm f = new MainForm();
+                f.Show();
+                try
+                {
+                    Assert.NotNull(Ui.Find<Label>(f, "● SERVICIO DE WINDOWS ACTIVO"));
+                    ServiceHelper.Stop();
+                    Relay.WaitFor(() => Ui.Find<Label>(f, "● SERVICIO DE WINDOWS DETENIDO") != null);
+                }
+                finally { f.Close(); }
                 Assert.True(ServiceHelper.IsInstalled());
                 Assert.False(ServiceHelper.IsRunning());
             }

@@ -71,10 +71,11 @@ namespace Tests
             Assert.True(WorkspaceRelay.ServiceHelper.IsRunning());
             Assert.True(RuleExists());
 
-            File.WriteAllText(o.RelayExe(), "viejo");
+            // The Enviador's exe, which no process runs: overwriting the running service's exe would crash it.
+            File.WriteAllText(o.EnviadorExe(), "viejo");
             new Installer(o).Run();
             Assert.Contains("(actualizacion)", File.ReadAllText(SetupLog.FilePath));
-            Assert.NotEqual("viejo", File.ReadAllText(o.RelayExe()));
+            Assert.NotEqual("viejo", File.ReadAllText(o.EnviadorExe()));
 
             new Uninstaller(o.InstallDir, false).Run();
             Assert.False(Directory.Exists(o.InstallDir));

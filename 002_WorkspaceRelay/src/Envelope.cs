@@ -48,8 +48,8 @@ namespace WorkspaceRelay
             string tmp = Path.ChangeExtension(EnvPath, ".part");
             // UTF-8 without a BOM keeps the first key as plain "id".
             File.WriteAllLines(tmp, lines.ToArray(), new UTF8Encoding(false));
-            if (File.Exists(EnvPath)) File.Delete(EnvPath);
-            File.Move(tmp, EnvPath);
+            if (File.Exists(EnvPath)) File.Replace(tmp, EnvPath, null);
+            else File.Move(tmp, EnvPath);
         }
 
         public static Envelope Load(string envPath)

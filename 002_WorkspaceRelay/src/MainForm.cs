@@ -222,7 +222,7 @@ namespace WorkspaceRelay
 
             timer = new System.Windows.Forms.Timer();
             timer.Interval = 2500;
-            timer.Tick += delegate { RefreshAll(); };
+            timer.Tick += delegate { UpdateStatus(); RefreshAll(); };
 
             tray = new NotifyIcon();
             tray.Icon = Branding.MakeIcon(32);

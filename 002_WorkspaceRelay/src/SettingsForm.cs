@@ -506,10 +506,14 @@ namespace WorkspaceRelay {
           "Desconectar", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
         return;
       Cursor = Cursors.WaitCursor;
-      // Revoking is attempted before the token is cleared. If Revoke throws, the exception leaves
-      // the method, so the token and the status stay as they were. The change only persists when
-      // Guardar is pressed.
+      // Revoking is attempted before the token is cleared. If Revoke fails (offline, or Google
+      // refuses it), the user is told and the account is still disconnected here. The change only
+      // persists when Guardar is pressed.
       try { OAuthClient.Revoke(oauthRefresh); }
+      catch (Exception ex) {
+        MessageBox.Show(this, "No se pudo revocar el acceso en Google:\r\n\r\n" + ex.Message +
+          "\r\n\r\nLa cuenta se desconecta igualmente en este programa.", "Desconectar", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+      }
       finally { Cursor = Cursors.Default; }
       oauthRefresh = "";
       oauthEmail = "";

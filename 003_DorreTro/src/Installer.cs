@@ -215,10 +215,19 @@ namespace DorreTro
             WriteRegistry(ico, unins);
 
             Step(92, "Guardando la lista de archivos instalados...");
-            // The manifest is written only after every other step has succeeded, and it lists only
-            // what this run recorded. The uninstaller reads it back as "kind|path" lines in UTF-8
-            // with no byte-order mark; with a mark, the first line would start with an invisible
-            // character and its kind would not match.
+            // An upgrade keeps the lines of the previous list (and the list itself), so what the
+            // earlier installation left behind, in a deselected component or an earlier folder, is
+            // still removed by the uninstaller.
+            string prevList = upgrade ? Path.Combine(prevDir, "unins.dat") : null;
+            if (prevList != null && File.Exists(prevList))
+            {
+                Rec("F", prevList);
+                foreach (string line in File.ReadAllLines(prevList, Encoding.UTF8))
+                    if (!manifest.Contains(line)) manifest.Add(line);
+            }
+            // The manifest is written only after every other step has succeeded. The uninstaller
+            // reads it back as "kind|path" lines in UTF-8 with no byte-order mark; with a mark,
+            // the first line would start with an invisible character and its kind would not match.
             File.WriteAllLines(Path.Combine(o.InstallDir, "unins.dat"), manifest.ToArray(), new UTF8Encoding(false));
 
             // The service is started last, after the registry and the manifest are complete, so a
@@ -326,6 +335,10 @@ namespace DorreTro
                 try { Sys.DeleteService(); Sys.RemoveFirewallRule(); } catch { }
             }
             Uninstaller.RemoveManifestItems(manifest);
+            // A fresh install may fail after WriteRegistry; its keys would point to the deleted
+            // uninstaller and make the next run look like an upgrade.
+            try { Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\JalneRioSuite", false); } catch { }
+            try { Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\JalneRio\\Suite", false); } catch { }
         }
     }
 
